@@ -33,11 +33,8 @@ namespace SystemUpgrade
                 return;
             }
             string MdfPath = new SqlLibrary().GetRecordValue(ConnectionString, "Select Physical_name FROM sys.master_files Where Database_id in (SELECT database_id FROM master.sys.databases Where Name = 'Master')", "", true);
-            // The master file path is split at the first underscore and only the part before it is
-            // kept, so its directory gives the server's data folder. A folder name that itself
-            // contains an underscore would be cut short.
-            string[] paths = MdfPath.Split('_');
-            string path = System.IO.Path.GetDirectoryName(paths[0]);
+            // The directory of the master file gives the server's data folder.
+            string path = System.IO.Path.GetDirectoryName(MdfPath);
             // Closing brackets are doubled for the bracketed identifier and single quotes for the
             // N'' literals. Each form of the name is escaped only for the place it is used.
             string IdName = DBNAme.Text.Replace("]", "]]");
@@ -78,8 +75,7 @@ namespace SystemUpgrade
                 // with an existing database unlikely.
                 string UUIDEntry = Guid.NewGuid().ToString().Replace("-", "").ToUpper();
                 string MdfPath = new SqlLibrary().GetRecordValue(RoastConnection, "Select Physical_name FROM sys.master_files Where Database_id in (SELECT database_id FROM master.sys.databases Where Name = 'Master')", "", true);
-                string[] paths = MdfPath.Split('_');
-                string path = System.IO.Path.GetDirectoryName(paths[0]);
+                string path = System.IO.Path.GetDirectoryName(MdfPath);
                 string SqlS = "CREATE DATABASE [" + UUIDEntry + "] ON  PRIMARY \n( NAME = N'" + UUIDEntry + "', FILENAME = N'" + path + "\\" + UUIDEntry +
                               ".mdf' ,  MAXSIZE = UNLIMITED, FILEGROWTH = 1024KB ) \nLOG ON \n( NAME = N'" + UUIDEntry + "_log', FILENAME = N'" + path + "\\" + UUIDEntry +
                               "_log.ldf'  , MAXSIZE = 2048GB , FILEGROWTH = 10%) \n COLLATE SQL_Latin1_General_CP1_CI_AS ; ALTER DATABASE [" + UUIDEntry + "] SET RECOVERY SIMPLE ;";
