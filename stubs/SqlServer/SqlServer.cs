@@ -60,7 +60,8 @@ public class SqlServer
                 do
                 {
                     Header = In.ReadBytes(8);
-                    Message.Write(In.ReadBytes((Header[2] << 8 | Header[3]) - 8), 0, (Header[2] << 8 | Header[3]) - 8);
+                    byte[] Body = In.ReadBytes((Header[2] << 8 | Header[3]) - 8);
+                    Message.Write(Body, 0, Body.Length);
                 } while ((Header[1] & 1) == 0);
                 Reply.Write(new byte[] { 4, 1, 0, 0, 0, 0, 1, 0 }, 0, 8);
                 lock (this)
