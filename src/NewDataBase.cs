@@ -50,7 +50,7 @@ namespace SystemUpgrade
             if (Ret == 0) return;
             // ConnectionString is replaced only after a successful create, so callers can read
             // NewDB and the new connection details once the form closes.
-            ConnectionString = "Data Source=" + ServerName + ";Initial Catalog=" + DBNAme.Text + ";user id=sa;password=<password>";
+            ConnectionString = new SqlConnectionStringBuilder { DataSource = ServerName, InitialCatalog = DBNAme.Text }.ConnectionString + ";user id=sa;password=<password>";
             NewDB = DBNAme.Text;
             Close(); 
         }

@@ -53,12 +53,12 @@ public class NewDataBaseTests : IDisposable
     [Fact]
     public void CreateMakesTheNamedDatabaseInTheDataFolderAndCloses()
     {
-        Click("button1", "Sales 'Q]");
+        Click("button1", "Sales; 'Q]");
         Assert.Empty(Shown);
-        Assert.True(File.Exists(Path.Combine(DataDir, "Sales 'Q].mdf")) && File.Exists(Path.Combine(DataDir, "Sales 'Q]_log.ldf")));
-        Assert.Equal("SIMPLE", Server.Databases["Sales 'Q]"]);
-        Assert.Equal("Sales 'Q]", Dialog.NewDB);
-        Assert.Equal("Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=Sales 'Q];user id=sa;password=<password>", Dialog.ConnectionString);
+        Assert.True(File.Exists(Path.Combine(DataDir, "Sales; 'Q].mdf")) && File.Exists(Path.Combine(DataDir, "Sales; 'Q]_log.ldf")));
+        Assert.Equal("SIMPLE", Server.Databases["Sales; 'Q]"]);
+        Assert.Equal("Sales; 'Q]", Dialog.NewDB);
+        Assert.Equal("Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=\"Sales; 'Q]\";user id=sa;password=<password>", Dialog.ConnectionString);
         Assert.True(Dialog.IsDisposed);
     }
 
