@@ -7,7 +7,7 @@ namespace SystemUpgrade
 {
     public class NewDataBase : Form
     {
-        private TextBox DBNAme;
+        private TextBox DBName;
         private Label label1;
         private Button button1;
         private Button button2;
@@ -27,7 +27,7 @@ namespace SystemUpgrade
 
         private void button1_Click(object sender, EventArgs e)
         {
-            if (DBNAme.Text == "")
+            if (DBName.Text == "")
             {
                 MessageBox.Show("DataBase Name Missing");
                 return;
@@ -37,8 +37,8 @@ namespace SystemUpgrade
             string path = System.IO.Path.GetDirectoryName(MdfPath);
             // Closing brackets are doubled for the bracketed identifier and single quotes for the
             // N'' literals. Each form of the name is escaped only for the place it is used.
-            string IdName = DBNAme.Text.Replace("]", "]]");
-            string LitName = DBNAme.Text.Replace("'", "''");
+            string IdName = DBName.Text.Replace("]", "]]");
+            string LitName = DBName.Text.Replace("'", "''");
             string LitPath = path.Replace("'", "''");
             string SqlS = "CREATE DATABASE [" + IdName +"] ON  PRIMARY \n( NAME = N'" + LitName + "', FILENAME = N'" + LitPath + "\\" + LitName +
                           ".mdf' ,  MAXSIZE = UNLIMITED, FILEGROWTH = 1024KB ) \nLOG ON \n( NAME = N'" + LitName + "_log', FILENAME = N'" + LitPath + "\\" + LitName +
@@ -50,8 +50,8 @@ namespace SystemUpgrade
             if (Ret == 0) return;
             // ConnectionString is replaced only after a successful create, so callers can read
             // NewDB and the new connection details once the form closes.
-            ConnectionString = new SqlConnectionStringBuilder { DataSource = ServerName, InitialCatalog = DBNAme.Text }.ConnectionString + ";user id=sa;password=<password>";
-            NewDB = DBNAme.Text;
+            ConnectionString = new SqlConnectionStringBuilder { DataSource = ServerName, InitialCatalog = DBName.Text }.ConnectionString + ";user id=sa;password=<password>";
+            NewDB = DBName.Text;
             Close(); 
         }
 
@@ -108,20 +108,20 @@ namespace SystemUpgrade
 
         private void InitializeComponent()
         {
-            this.DBNAme = new TextBox();
+            this.DBName = new TextBox();
             this.label1 = new Label();
             this.button1 = new Button();
             this.button2 = new Button();
             this.SuspendLayout();
             // 
-            // DBNAme
+            // DBName
             // 
-            this.DBNAme.Font = new System.Drawing.Font("Tahoma", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.DBNAme.Location = new System.Drawing.Point(21, 39);
-            this.DBNAme.Margin = new Padding(4, 4, 4, 4);
-            this.DBNAme.Name = "DBNAme";
-            this.DBNAme.Size = new System.Drawing.Size(377, 27);
-            this.DBNAme.TabIndex = 0;
+            this.DBName.Font = new System.Drawing.Font("Tahoma", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.DBName.Location = new System.Drawing.Point(21, 39);
+            this.DBName.Margin = new Padding(4, 4, 4, 4);
+            this.DBName.Name = "DBName";
+            this.DBName.Size = new System.Drawing.Size(377, 27);
+            this.DBName.TabIndex = 0;
             // 
             // label1
             // 
@@ -163,7 +163,7 @@ namespace SystemUpgrade
             this.Controls.Add(this.button2);
             this.Controls.Add(this.button1);
             this.Controls.Add(this.label1);
-            this.Controls.Add(this.DBNAme);
+            this.Controls.Add(this.DBName);
             this.Margin = new Padding(4, 4, 4, 4);
             this.Name = "NewDataBase";
             this.Text = "NewDataBase";

@@ -34,7 +34,7 @@ public class NewDataBaseTests : IDisposable
     // Clicks a button of the dialog; each message box it opens is noted and closed.
     void Click(string Button, string Name = "")
     {
-        Dialog.Controls["DBNAme"].Text = Name;
+        Dialog.Controls["DBName"].Text = Name;
         using (Timer Closer = new Timer { Interval = 100 })
         {
             Closer.Tick += (Sender, Args) =>
